@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+using Xunit;
+
+// Each test copies the built output folder into a temporary folder of its own and starts
+// BoothCli.exe there under mono, as a user does, with HOME and MONO_REGISTRY_PATH in that folder
+// so the user and machine registry hives are the test's own.
+public class BoothCliTests : IDisposable
+{
+    private static readonly string Built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Debug/net48"));
+    // Mono keeps each registry key as a lower-cased folder holding values.xml.
+    private const string UserEnvironment = ".mono/registry/CurrentUser/environment";
+    private const string Ownership = ".mono/registry/CurrentUser/software/fennorio/karaoke booth";
+
+    private readonly string root = Directory.CreateTempSubdirectory("booth").FullName;
+
+    public void Dispose()
+    {
+        Directory.Delete(root, true);
+    }
+
+    private string Install(string name = "app")
+    {
+        string directory = Path.Combine(root, name);
+        foreach (string file in Directory.GetFiles(Built, "*", SearchOption.AllDirectories)) {
+            string target = Path.Combine(directory, Path.GetRelativePath(Built, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        return directory;
+    }
+
+    private (int Code, string Output, string Error) Run(string directory, params string[] args)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(directory, "BoothCli.exe"));
+        foreach (string argument in args) start.ArgumentList.Add(argument);
+        start.Environment["HOME"] = root;
+        start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(root, "machine");
+        using (Process process = Process.Start(start)) {
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output, error.Result);
+        }
+    }
+
+    private Dictionary<string, (string Type, string Text)> Values(string key)
+    {
+        string file = Path.Combine(root, key, "values.xml");
+        if (!File.Exists(file)) return new Dictionary<string, (string, string)>();
+        return XDocument.Load(file).Root.Elements("value").ToDictionary(value => (string)value.Attribute("name"), value => ((string)value.Attribute("type"), value.Value));
+    }
+
+    [Fact]
+    public void DirectoryWithSemicolonIsNotAddedToPath()
+    {
+        string directory = Install("a;b");
+        var result = Run(directory, "--register-windows-path");
+        Assert.Equal(5, result.Code);
+        Assert.Equal("Karaoke Booth CLI: This installation directory cannot be added to PATH.", result.Error.Trim());
+        Assert.Empty(Values(UserEnvironment));
+    }
+}
