@@ -15,6 +15,7 @@ public class BoothCliTests : IDisposable
     private static readonly string Built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Debug/net48"));
     // Mono keeps each registry key as a lower-cased folder holding values.xml.
     private const string UserEnvironment = ".mono/registry/CurrentUser/environment";
+    private const string MachineEnvironment = "machine/LocalMachine/system/currentcontrolset/control/session manager/environment";
     private const string Ownership = ".mono/registry/CurrentUser/software/fennorio/karaoke booth";
 
     private readonly string root = Directory.CreateTempSubdirectory("booth").FullName;
@@ -55,6 +56,78 @@ public class BoothCliTests : IDisposable
         string file = Path.Combine(root, key, "values.xml");
         if (!File.Exists(file)) return new Dictionary<string, (string, string)>();
         return XDocument.Load(file).Root.Elements("value").ToDictionary(value => (string)value.Attribute("name"), value => ((string)value.Attribute("type"), value.Value));
+    }
+
+    private void Seed(string key, string name, string type, string text)
+    {
+        Directory.CreateDirectory(Path.Combine(root, key));
+        XElement value = new XElement("value", new XAttribute("name", name), new XAttribute("type", type), text);
+        File.WriteAllText(Path.Combine(root, key, "values.xml"), new XElement("values", value).ToString());
+    }
+
+    [Fact]
+    public void RegisterCreatesPathOnceAndUnregisterDeletesIt()
+    {
+        string directory = Install();
+        var first = Run(directory, "--register-windows-path");
+        Assert.Equal(0, first.Code);
+        Assert.Contains("message 0x1a, Environment", first.Error);
+        Assert.Equal(("expand", directory), Values(UserEnvironment)["Path"]);
+        Assert.Equal(("string", directory), Values(Ownership)["InstalledCliPath"]);
+        Assert.Equal(("int", "1"), Values(Ownership)["InstalledCliCreatedPath"]);
+
+        var second = Run(directory, "--register-windows-path");
+        Assert.Equal((0, ""), (second.Code, second.Error));
+        Assert.Equal(("expand", directory), Values(UserEnvironment)["Path"]);
+
+        Assert.Equal(0, Run(directory, "--unregister-windows-path").Code);
+        Assert.False(Values(UserEnvironment).ContainsKey("Path"));
+    }
+
+    [Fact]
+    public void ExistingPathKeepsItsKindAndOnlyTheLastExactEntryIsTakenOff()
+    {
+        string directory = Install();
+        Seed(UserEnvironment, "Path", "string", "/usr/bin");
+        Assert.Equal(0, Run(directory, "--register-windows-path").Code);
+        Assert.Equal(("string", "/usr/bin;" + directory), Values(UserEnvironment)["Path"]);
+
+        // The user has since put an equal entry in front; the one appended at install goes.
+        Seed(UserEnvironment, "Path", "string", directory + ";/usr/bin;" + directory);
+        Assert.Equal(0, Run(directory, "--unregister-windows-path").Code);
+        Assert.Equal(("string", directory + ";/usr/bin"), Values(UserEnvironment)["Path"]);
+    }
+
+    [Fact]
+    public void UnregisterChangesNothingWhenAnotherFolderOwnsTheEntry()
+    {
+        string directory = Install();
+        Seed(UserEnvironment, "Path", "expand", directory);
+        Seed(Ownership, "InstalledCliPath", "string", "/elsewhere");
+        var result = Run(directory, "--unregister-windows-path");
+        Assert.Equal((0, ""), (result.Code, result.Error));
+        Assert.Equal(("expand", directory), Values(UserEnvironment)["Path"]);
+    }
+
+    [Fact]
+    public void PathOfAnotherKindIsRefused()
+    {
+        Seed(UserEnvironment, "Path", "int", "5");
+        var result = Run(Install(), "--register-windows-path");
+        Assert.Equal((5, "Karaoke Booth CLI: Unsupported PATH format."), (result.Code, result.Error.Trim()));
+        Assert.Equal(("int", "5"), Values(UserEnvironment)["Path"]);
+    }
+
+    [Fact]
+    public void MachineFormsWriteTheMachineHiveOnly()
+    {
+        string directory = Install();
+        Assert.Equal(0, Run(directory, "--register-windows-path-machine").Code);
+        Assert.Equal(("expand", directory), Values(MachineEnvironment)["Path"]);
+        Assert.Empty(Values(UserEnvironment));
+
+        Assert.Equal(0, Run(directory, "--unregister-windows-path-machine").Code);
+        Assert.False(Values(MachineEnvironment).ContainsKey("Path"));
     }
 
     [Fact]
