@@ -43,6 +43,8 @@ public class BoothCliTests : IDisposable
         foreach (string argument in args) start.ArgumentList.Add(argument);
         start.Environment["HOME"] = root;
         start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(root, "machine");
+        // Set as a Node shell may leave it; the settings screens must start without it.
+        start.Environment["ELECTRON_RUN_AS_NODE"] = "1";
         using (Process process = Process.Start(start)) {
             var error = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
@@ -138,5 +140,33 @@ public class BoothCliTests : IDisposable
         Assert.Equal(5, result.Code);
         Assert.Equal("Karaoke Booth CLI: This installation directory cannot be added to PATH.", result.Error.Trim());
         Assert.Empty(Values(UserEnvironment));
+    }
+
+    [Fact]
+    public void OtherArgumentsReachTheScriptIntactAndItsExitStatusComesBack()
+    {
+        string directory = Install();
+        var result = Run(directory, "--version", "a b", "a\"b", "c\\");
+        Assert.Equal((0, "--version\na b\na\"b\nc\\\n"), (result.Code, result.Output));
+
+        File.Delete(Path.Combine(directory, "resources/control/cli.cjs"));
+        Assert.Equal(1, Run(directory, "--version").Code);
+    }
+
+    [Fact]
+    public void SettingsStartsTheAppWithoutTheScriptOrRunAsNode()
+    {
+        var result = Run(Install(), "--settings", "x");
+        Assert.Equal((0, "Karaoke Booth stand-in opened with: --settings x\n"), (result.Code, result.Output));
+    }
+
+    [Fact]
+    public void MissingAppFails()
+    {
+        string directory = Install();
+        File.Delete(Path.Combine(directory, "proper-karaoke-booth.exe"));
+        var result = Run(directory, "--version");
+        Assert.Equal(5, result.Code);
+        Assert.StartsWith("Karaoke Booth CLI: ", result.Error);
     }
 }
