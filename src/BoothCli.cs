@@ -85,8 +85,7 @@ internal static class BoothCli
 
     private static string NormalizedEntry(string path)
     {
-        string trimmed = Environment.ExpandEnvironmentVariables(path.Trim().Trim('"'));
-        return trimmed.TrimEnd(Path.DirectorySeparatorChar);
+        return Environment.ExpandEnvironmentVariables(path.Trim().Trim('"')).TrimEnd(Path.DirectorySeparatorChar);
     }
 
     // Updates the per-user PATH by default; the -machine variants update the same
