@@ -105,10 +105,9 @@ internal static class BoothCli
         using (RegistryKey registration = root.CreateSubKey(RegistrationKey))
             if (!ApplyPathRegistration(environment, registration, directory, install)) return;
 
-        IntPtr ignored;
         // Broadcasts WM_SETTINGCHANGE with "Environment" to all top-level windows, waiting at most
         // 1000 ms, so running programs can reload PATH. It is skipped when nothing changed.
-        SendMessageTimeout(new IntPtr(0xffff), 0x001a, IntPtr.Zero, "Environment", 2, 1000, out ignored);
+        SendMessageTimeout(new IntPtr(0xffff), 0x001a, IntPtr.Zero, "Environment", 2, 1000, out _);
     }
 
     // Unexpanded PATH remains String or ExpandString as written by its owner. A private
